@@ -1,0 +1,49 @@
+using System;
+using Brimeno.Inner.Comunicacao;
+
+namespace Brimeno.Inner.TiposResposta
+{
+    public class TipoDados : TipoRespostaAbstract
+    {
+        private static TipoDados dados;
+
+        public static TipoDados getInstance()
+        {
+            if (dados == null)
+                dados = new TipoDados();
+
+            return dados;
+        }
+
+        public override byte[] TratarPacoteRecebido(ref byte[] pacote, InnerClient innerCliente)
+        {
+            var retorno = new byte[0];
+            if (ValidarNumeroInner(pacote, innerCliente))
+            {
+                var tamanh = (pacote[1] + (pacote[0] * 256));
+                if (!(tamanh > pacote.Length))
+                {
+                    Array.Resize(ref retorno, tamanh);
+                    Array.Copy(pacote, 0, retorno, 0, tamanh);
+                }
+            }
+
+            return retorno;
+        }
+
+        private bool ValidarNumeroInner(byte[] pacote, InnerClient innerCliente)
+        {
+            if (innerCliente.NumeroInner != -1)
+            {
+                if (pacote[2] != (innerCliente.NumeroInner % 100 - 1) && pacote[2] != innerCliente.NumeroInner - 1)
+                    return false;
+            }
+            return true;
+        }
+
+        public override bool Processar(byte[] pacote, ref InnerClient innerAtual)
+        {
+            return true;
+        }
+    }
+}
