@@ -729,8 +729,8 @@ namespace Brimeno.Inner.Comunicacao
                 finally
                 {
                     pacotessRecebidos = null;
-                    mutex.ReleaseMutex();
                     timerConexao.Enabled = false;
+                    mutex.ReleaseMutex();
                 }
             }
         }

@@ -48,4 +48,69 @@ namespace Brimeno.Inner.Interface
             this.comando = comando;
         }
     }
+
+    /// <summary>
+    /// Evento de conexão (Inner identificado)
+    /// </summary>
+    public class Connected : Evento
+    {
+        public Connected(int numeroInner)
+        {
+            NumeroInner = numeroInner;
+        }
+    }
+
+    /// <summary>
+    /// Evento de desconexão
+    /// </summary>
+    public class Disconnected : Evento
+    {
+        public Disconnected(int numeroInner)
+        {
+            NumeroInner = numeroInner;
+        }
+    }
+
+    /// <summary>
+    /// Evento do tipo ACK
+    /// </summary>
+    public class Ack : Evento
+    {
+        private byte comando;
+
+        public byte Comando
+        {
+            get { return comando; }
+            set { comando = value; }
+        }
+
+        public Ack(int numeroInner, byte comando)
+        {
+            NumeroInner = numeroInner;
+            this.comando = comando;
+        }
+    }
+
+    /// <summary>
+    /// Evento de bilhete enviado pelo Inner
+    /// </summary>
+    public class Ticket : Evento
+    {
+        private bool liberado;
+
+        /// <summary>
+        /// Indica que o bilhete foi liberado e deve ser confirmado ao Inner
+        /// </summary>
+        public bool Liberado
+        {
+            get { return liberado; }
+            set { liberado = value; }
+        }
+
+        public Ticket(int numeroInner, byte[] pacote)
+        {
+            NumeroInner = numeroInner;
+            Pacote = pacote;
+        }
+    }
 }

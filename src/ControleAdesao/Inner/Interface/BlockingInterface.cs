@@ -126,7 +126,7 @@ namespace Brimeno.Inner.Interface
                         numeroInnerAguardando = numeroInner;
                         if (AguardandoResposta(numeroInner, comando, pacote.Length) <= 1)
                             Equipamento.getInstanceInnerInterface().RaiseTimeout(numeroInner, comando);
-                        return retorno;
+                        return resultadoProcessoFinalizado;
                     }
                 }
                 return retorno;
