@@ -94,6 +94,11 @@ namespace Brimeno.Inner.Tests
             simulado.EnviarBilheteOnline("555");
             Assert.True(Esperar(() => assincrona.ReceiveData(13, 207, ref bilhete, 22)));
             Assert.EndsWith("555", Encoding.ASCII.GetString(bilhete));
+
+            // O bilhete não cancela o timeout do comando pendente: o Inner volta a aceitar comandos
+            bool valido = false;
+            Assert.True(Esperar(() => !assincrona.VerificaRetorno(13, 40, ref bilhete, ref valido) && valido));
+            Assert.True(assincrona.SendData(13, 10, ref pacote));
         }
     }
 }

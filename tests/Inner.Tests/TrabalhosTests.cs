@@ -24,6 +24,18 @@ namespace Brimeno.Inner.Tests
 
             Assert.IsType<Pronto>(Equipamento.getInstanceInners()[5].Estado);
             Assert.False(new BlockingInterface().InitComm(Porta));
+
+            // Identificação que chega em dois pedaços, o último com menos de 5 bytes
+            var controladora = new System.Net.Sockets.TcpClient("127.0.0.1", Porta) { NoDelay = true };
+            controladora.GetStream().Read(new byte[5], 0, 5);
+            byte[] quadro = new byte[30];
+            quadro[1] = 30;
+            quadro[2] = 20;
+            quadro[3] = 216;
+            controladora.GetStream().Write(quadro, 0, 28);
+            System.Threading.Thread.Sleep(200);
+            controladora.GetStream().Write(quadro, 28, 2);
+            Assert.True(Esperar(() => Equipamento.getInstanceInners().ContainsKey(21)));
         }
 
         [Fact]

@@ -679,10 +679,9 @@ namespace Brimeno.Inner.Comunicacao
         /// <param name="resultado">Resultado da recepção dos pacotes</param>
         private void RecebimentoCompleto(IAsyncResult resultado)
         {
-            mutex.WaitOne();
-
             if (statusConexao)
             {
+                mutex.WaitOne();
                 byte[] pacotessRecebidos = new byte[0];
                 int tamanhoPacote = 0;
 
@@ -698,7 +697,7 @@ namespace Brimeno.Inner.Comunicacao
                         pacotessRecebidos = pacoteCliente.Pacotes;
                         pacotessRecebidos = AdicionarDadosRecebidos(pacotessRecebidos, tamanhoPacote);
 
-                        if (pacotessRecebidos.Length >= 5)
+                        if (pacotesJaLidos.Length >= 5)
                         {
                             LerPacote(pacotessRecebidos);
                         }
@@ -729,7 +728,8 @@ namespace Brimeno.Inner.Comunicacao
                 finally
                 {
                     pacotessRecebidos = null;
-                    timerConexao.Enabled = false;
+                    // Segue contando o timeout enquanto o comando enviado não foi respondido
+                    timerConexao.Enabled = tamanhoPacote > 0 && countTimeout > -1;
                     mutex.ReleaseMutex();
                 }
             }
