@@ -118,12 +118,12 @@ namespace Brimeno.Inner.Interface
                     pacote = Utils.VerificaPacote(pacote);
                     comandoEsperado = comando;
                     resultadoProcessoFinalizado = false;
+                    estadoAtual = Transmissao.getInstance();
+                    processoFinalizado = false;
+                    numeroInnerAguardando = numeroInner;
                     retorno = Equipamento.getInstanceInners()[numeroInner].InnerAtual.SendData(numeroInner, comando, pacote, numeroPacote);
                     if (retorno)
                     {
-                        estadoAtual = Transmissao.getInstance();
-                        processoFinalizado = false;
-                        numeroInnerAguardando = numeroInner;
                         if (AguardandoResposta(numeroInner, comando, pacote.Length) <= 1)
                             Equipamento.getInstanceInnerInterface().RaiseTimeout(numeroInner, comando);
                         return resultadoProcessoFinalizado;
@@ -220,11 +220,11 @@ namespace Brimeno.Inner.Interface
                 processoFinalizado = false;
                 pacote = Utils.VerificaPacote(pacote);
                 comandoEsperado = comando;
+                estadoAtual = Transmissao.getInstance();
+                numeroInnerAguardando = numeroInner;
                 retorno = innerInterface.SendData(numeroInner, comando, ref pacote);
                 if (retorno)
                 {
-                    estadoAtual = Transmissao.getInstance();
-                    numeroInnerAguardando = numeroInner;
                     AguardandoResposta(numeroInner, comando, pacote.Length);
                     return resultadoProcessoFinalizado;
                 }
@@ -297,12 +297,12 @@ namespace Brimeno.Inner.Interface
                         default:
                             comandoEsperado = comando;
                             resultadoProcessoFinalizado = false;
+                            estadoAtual = Recepcao.getInstance();
+                            processoFinalizado = false;
+                            numeroInnerAguardando = numeroInner;
                             retorno = innerInterface.ReceiveData(numeroInner, comando, tamanhoResposta);
                             if (retorno)
                             {
-                                estadoAtual = Recepcao.getInstance();
-                                processoFinalizado = false;
-                                numeroInnerAguardando = numeroInner;
                                 AguardandoRespostaDados(numeroInner, comando, pacote.Length);
 
                                 retorno = resultadoProcessoFinalizado;
@@ -425,7 +425,7 @@ namespace Brimeno.Inner.Interface
         /// </summary>
         private void innerInterface_Disconnected(object sender, Disconnected e)
         {
-            if (Equipamento.getInstanceInners().ContainsKey(e.NumeroInner))
+            lock (Equipamento.getInstanceInners())
             {
                 Equipamento.getInstanceInners().Remove(e.NumeroInner);
             }
