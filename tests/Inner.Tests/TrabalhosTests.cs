@@ -121,7 +121,7 @@ namespace Brimeno.Inner.Tests
         {
             var assincrona = new AssincronaInterface();
             assincrona.InitComm(Porta);
-            ConectarInner(8);
+            var simulado = ConectarInner(8);
             byte[] pacote = Encoding.ASCII.GetBytes("xyz");
             byte[] retorno = null;
             bool valido = true;
@@ -135,6 +135,12 @@ namespace Brimeno.Inner.Tests
             Assert.True(assincrona.ReceiveData(8, 202, ref retorno, 3));
             Assert.True(Esperar(() => assincrona.VerificaRetorno(8, 202, ref retorno, ref valido)));
             Assert.Equal(pacote, retorno);
+
+            // O bilhete pedido sem pacote é entregue pelo VerificaRetorno
+            simulado.EnviarBilheteOnline("4321");
+            Assert.True(Esperar(() => assincrona.ReceiveData(8, 207, 22)));
+            Assert.True(assincrona.VerificaRetorno(8, 207, ref retorno, ref valido));
+            Assert.EndsWith("4321", Encoding.ASCII.GetString(retorno));
         }
 
         [Fact]

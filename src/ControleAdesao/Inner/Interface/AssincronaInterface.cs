@@ -205,6 +205,8 @@ namespace Brimeno.Inner.Interface
                     case 207:
                         if (innerPacotes.Dados.Count() > 0)
                         {
+                            // O bilhete fica na lista de respostas, para o VerificaRetorno
+                            innerInterface_Data(this, new Data(numeroInner, comando, innerPacotes.Dados.Item(0)));
                             innerPacotes.Dados.Remover(0);
                             return true;
                         }
@@ -213,6 +215,7 @@ namespace Brimeno.Inner.Interface
                     case 204:
                         if (innerPacotes.Bilhetes.Count() > 0)
                         {
+                            innerInterface_Data(this, new Data(numeroInner, comando, innerPacotes.Bilhetes.Item(0)));
                             SendResponse(numeroInner, 6);
                             return true;
                         }
@@ -361,11 +364,14 @@ namespace Brimeno.Inner.Interface
         /// </summary>
         private void innerInterface_Disconnected(object sender, Disconnected e)
         {
-            if (Equipamento.getInstanceInners().ContainsKey(e.NumeroInner))
+            lock (Equipamento.getInstanceInners())
             {
                 Equipamento.getInstanceInners().Remove(e.NumeroInner);
             }
-            listaResposta.RemoveAll(a => a.NumeroInner == e.NumeroInner);
+            lock (listaResposta)
+            {
+                listaResposta.RemoveAll(a => a.NumeroInner == e.NumeroInner);
+            }
         }
 
         /// <summary>
