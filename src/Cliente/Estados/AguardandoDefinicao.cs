@@ -29,9 +29,12 @@ namespace Brimeno.Inner.Estados
             int numeroInner = pacote[2] + 1;
             innerCliente.NumeroInner = numeroInner;
 
-            Equipamento.getInstanceInners().Remove(numeroInner);
-            innerCliente.AdicionarCliente(numeroInner);
-            Equipamento.getInstanceInners()[numeroInner].Estado = Pronto.getInstance();
+            lock (Equipamento.getInstanceInners())
+            {
+                Equipamento.getInstanceInners().Remove(numeroInner);
+                innerCliente.AdicionarCliente(numeroInner);
+                Equipamento.getInstanceInners()[numeroInner].Estado = Pronto.getInstance();
+            }
             Equipamento.getInstaceErrosSocket().Remove(numeroInner);
 
             Equipamento.getInstanceInnerInterface().RaiseConnected(numeroInner);

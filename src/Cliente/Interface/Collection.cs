@@ -86,7 +86,10 @@ namespace Brimeno.Inner.Interface
         /// </summary>
         public void Limpar()
         {
-            envelope.Clear();
+            lock (envelope)
+            {
+                envelope.Clear();
+            }
         }
     }
 }
