@@ -40,6 +40,18 @@ namespace Brimeno.Inner.Comunicacao
                 cliente = listener.EndAcceptTcpClient(resultado);
                 AceitarConexoes();
             }
+            catch (SocketException)
+            {
+                // Só esta conexão falhou: segue aceitando as próximas, se a escuta não foi finalizada
+                try
+                {
+                    AceitarConexoes();
+                }
+                catch (Exception)
+                {
+                }
+                return;
+            }
             catch (Exception)
             {
                 // A escuta foi finalizada
