@@ -111,7 +111,7 @@ namespace Brimeno.Inner.Tests
             System.Threading.Thread.Sleep(300);
             Assert.False(inner.ReceiveDataNoResponse(7, 204, ref bilhete, 16));
 
-            inner.SendResponse(7, 6);
+            Assert.True(inner.SendResponse(7, 6));
             Assert.True(Esperar(() => inner.ReceiveDataNoResponse(7, 204, ref bilhete, 16)));
             Assert.Equal("1234567890\0\0\0\0\0\0", Encoding.ASCII.GetString(bilhete));
         }

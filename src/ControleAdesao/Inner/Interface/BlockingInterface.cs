@@ -252,7 +252,7 @@ namespace Brimeno.Inner.Interface
                         return true;
                     }
                     innerPacote = null;
-                    return false;
+                    return true;
                 }
                 innerPacote = null;
                 return false;
