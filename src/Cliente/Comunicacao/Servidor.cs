@@ -37,24 +37,12 @@ namespace Brimeno.Inner.Comunicacao
             TcpClient cliente;
             try
             {
-                cliente = listener.EndAcceptTcpClient(resultado);
                 AceitarConexoes();
-            }
-            catch (SocketException)
-            {
-                // Só esta conexão falhou: segue aceitando as próximas, se a escuta não foi finalizada
-                try
-                {
-                    AceitarConexoes();
-                }
-                catch (Exception)
-                {
-                }
-                return;
+                cliente = listener.EndAcceptTcpClient(resultado);
             }
             catch (Exception)
             {
-                // A escuta foi finalizada
+                // A escuta foi finalizada, ou só esta conexão falhou (a próxima já é aguardada)
                 return;
             }
 

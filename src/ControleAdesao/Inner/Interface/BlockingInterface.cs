@@ -246,11 +246,7 @@ namespace Brimeno.Inner.Interface
                 if (innerInterface.SendResponse(numeroInner, resposta))
                 {
                     if (innerPacote != null && innerPacote.Bilhetes.Count() > 0)
-                    {
                         innerPacote.Bilhetes.Remover(0);
-                        innerPacote = null;
-                        return true;
-                    }
                     innerPacote = null;
                     return true;
                 }
