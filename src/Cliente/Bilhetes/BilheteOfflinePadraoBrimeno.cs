@@ -26,7 +26,7 @@ namespace Brimeno.Inner.Bilhetes
                 pacoteIntermediario[9] = pacote[22];
 
 				bool liberado = false;
-				Equipamento.getInstanceInnerInterface ().RaiseTicket (Convert.ToInt32 (innerAtual.NumeroInner), pacoteIntermediario, ref liberado);
+				Equipamento.getInstanceInnerInterface ().RaiseTicket (innerAtual.NumeroInner, pacoteIntermediario, ref liberado);
 
 				if( liberado ) {
 					innerAtual.SendResponse (innerAtual.NumeroInner, pacote [3], 6);

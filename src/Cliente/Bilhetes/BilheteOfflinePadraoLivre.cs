@@ -23,7 +23,7 @@ namespace Brimeno.Inner.Bilhetes
 				Array.Copy(pacote, 7, pacoteIntermediario, 0, 16);
 				bool liberado = false;
 
-				Equipamento.getInstanceInnerInterface ().RaiseTicket (Convert.ToInt32 (innerAtual.NumeroInner), pacoteIntermediario, ref liberado);
+				Equipamento.getInstanceInnerInterface ().RaiseTicket (innerAtual.NumeroInner, pacoteIntermediario, ref liberado);
 
 				if (liberado) {
 					innerAtual.SendResponse (innerAtual.NumeroInner, pacote [3], 6);

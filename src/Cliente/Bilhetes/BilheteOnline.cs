@@ -24,7 +24,7 @@ namespace Brimeno.Inner.Bilhetes
 				bool liberado = false;
 
 				innerAtual.SendResponse (innerAtual.NumeroInner, pacote [3], 6);
-				Equipamento.getInstanceInnerInterface ().RaiseTicket (Convert.ToInt32 (innerAtual.NumeroInner), bilheteInicio, ref liberado);
+				Equipamento.getInstanceInnerInterface ().RaiseTicket (innerAtual.NumeroInner, bilheteInicio, ref liberado);
 
 				// Retorna true, indicando que o bilhete foi processado corretamente.
 				return true;

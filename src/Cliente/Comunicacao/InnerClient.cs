@@ -216,7 +216,7 @@ namespace Brimeno.Inner.Comunicacao
                     !Equipamento.getInstanceInners()[numeroInner].Cliente.Connected)
                 {
 
-                    Equipamento.getInstanceInnerInterface().RaiseDisconnected(Convert.ToInt32(numeroInner));
+                    Equipamento.getInstanceInnerInterface().RaiseDisconnected(numeroInner);
 
                 }
             }
@@ -234,7 +234,7 @@ namespace Brimeno.Inner.Comunicacao
                 {
                     Equipamento.getInstanceInners()[numeroInner].InnerAtual.pacoteDados.BufferSaida.Limpar();
                     Equipamento.getInstanceInners()[numeroInner].Estado = Pronto.getInstance();
-                    Equipamento.getInstanceInnerInterface().RaiseTimeout(Convert.ToInt32(numeroInner),comandoEsperado);
+                    Equipamento.getInstanceInnerInterface().RaiseTimeout(numeroInner,comandoEsperado);
                     pacotesJaLidos = new byte[0];
                     countTimeout = -1;
                 }
@@ -505,7 +505,6 @@ namespace Brimeno.Inner.Comunicacao
                     pacote = Utils.VerificaPacote(pacote);
                     pacoteDados.PreparandoDadosTransmissao(comando, pacote, numeroPacote);
                     comandoEsperado = comando;
-                    byte[] envia = pacoteDados.BufferSaida.Item(0);
                     NotificarObserver(pacoteDados.BufferSaida.Item(0), "E", DateTime.Now);
                     Equipamento.getInstanceInners()[this.numeroInner].Estado = Transmissao.getInstance();
                     tamanhoBytesEnviados = pacote.Length;
@@ -561,7 +560,7 @@ namespace Brimeno.Inner.Comunicacao
                     && !Equipamento.getInstanceInners()[numeroInner].Cliente.Connected)
                 {
                     statusConexao = false;
-                    Equipamento.getInstanceInnerInterface().RaiseDisconnected(Convert.ToInt32(numeroInner));
+                    Equipamento.getInstanceInnerInterface().RaiseDisconnected(numeroInner);
                     return true;
                 }
                 return false;
@@ -740,7 +739,7 @@ namespace Brimeno.Inner.Comunicacao
             try
             {
                 NotificarObserver(new byte[0], "FINACK", DateTime.Now);
-                Equipamento.getInstanceInnerInterface().RaiseDisconnected(Convert.ToInt32(numeroInner));
+                Equipamento.getInstanceInnerInterface().RaiseDisconnected(numeroInner);
 
             }
             catch (KeyNotFoundException)
@@ -776,9 +775,9 @@ namespace Brimeno.Inner.Comunicacao
             }
         }
 
-        private void LerPacote(object pacote)
+        private void LerPacote(byte[] pacote)
         {
-            var pacotessRecebidos = (byte[]) pacote;
+            var pacotessRecebidos = pacote;
             TipoRespostaAbstract tipoRecebido;
 
             bool boolbreak = true;

@@ -75,8 +75,7 @@ namespace Brimeno.Inner.Interface
                 }
                 catch
                 {
-                    byte[] troll = new byte[1];
-                    return troll;
+                    return new byte[1];
                 }
             }
         }

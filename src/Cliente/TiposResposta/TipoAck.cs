@@ -17,7 +17,7 @@ namespace Brimeno.Inner.TiposResposta
         public override bool Processar(byte[] pacote, ref Comunicacao.InnerClient innerAtual)
         {
             Comunicacao.Equipamento.getInstanceInnerInterface().
-                RaiseAck(Convert.ToInt32(innerAtual.NumeroInner), pacote[3]);
+                RaiseAck(innerAtual.NumeroInner, pacote[3]);
 
             innerAtual.PacoteDados.BufferSaida.Limpar();
             innerAtual.CountTimeout = -1;
@@ -28,7 +28,6 @@ namespace Brimeno.Inner.TiposResposta
         {
             const int tamanhoAck = 5;
             var retorno = new byte[tamanhoAck];
-            var tamanh = pacote.Length - tamanhoAck;
 
             Array.Copy(pacote, 0, retorno, 0, tamanhoAck);
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace Brimeno.Inner.TiposResposta
 {
     /// <summary>
@@ -20,7 +18,7 @@ namespace Brimeno.Inner.TiposResposta
         public override bool Processar(byte[] pacote, ref Comunicacao.InnerClient innerAtual)
         {
             Comunicacao.Equipamento.getInstanceInnerInterface().
-                RaiseNack(Convert.ToInt32(innerAtual.NumeroInner), pacote[3]);
+                RaiseNack(innerAtual.NumeroInner, pacote[3]);
 
             innerAtual.PacoteDados.BufferSaida.Limpar();
             innerAtual.CountTimeout = -1;

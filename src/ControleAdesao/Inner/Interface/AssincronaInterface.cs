@@ -196,7 +196,6 @@ namespace Brimeno.Inner.Interface
         /// <param name="tamanhoResposta">tamanhoResposta</param>
         public bool ReceiveData(int numeroInner, byte comando, int tamanhoResposta)
         {
-            byte[] pacote = new byte[0];
             CollectionClient innerPacotes = envelope.Item(numeroInner);
             try
             {
@@ -250,7 +249,6 @@ namespace Brimeno.Inner.Interface
             CollectionClient innerClient;
             try
             {
-                byte[] pacoteResposta = new byte[tamanhoResposta];
                 pacote = new byte[tamanhoResposta];
                 innerClient = envelope.Item(numeroInner);
                 if(innerClient != null)

@@ -186,8 +186,7 @@ namespace Brimeno.Inner.Interface
                 }
             }
 
-            int TIMEOUT = Equipamento.getInstanceConfiguracao().TryCount + Convert.ToInt32(tamanhoPacote);
-            return TIMEOUT;
+            return Equipamento.getInstanceConfiguracao().TryCount + tamanhoPacote;
         }
 
         private void AguardandoRespostaDados(int numeroInner, int comando, int tamanhoPacote)
@@ -211,7 +210,6 @@ namespace Brimeno.Inner.Interface
         public bool SendData(int numeroInner, byte comando, ref byte[] pacote)
         {
             bool retorno;
-            int atualCount = Equipamento.getInstanceConfiguracao().TryCount;
             processoFinalizado = false;
             retorno = InnerExiste(numeroInner);
             if (retorno)
@@ -303,7 +301,6 @@ namespace Brimeno.Inner.Interface
 
                                 retorno = resultadoProcessoFinalizado;
 
-                                pacote = new byte[tamanhoResposta];
                                 pacote = comandoDados;
 
                                 comandoDados = pacoteResposta;
@@ -380,7 +377,6 @@ namespace Brimeno.Inner.Interface
             pacote = new byte[16];
             if (listaDePacotes.Bilhetes.Count() > 0)
             {
-                pacote = new byte[16];
                 Array.Copy(listaDePacotes.Bilhetes.Item(0), pacote, listaDePacotes.Bilhetes.Item(0).Length);
                 listaDePacotes.Bilhetes.Remover(0);
                 return true;
@@ -398,7 +394,6 @@ namespace Brimeno.Inner.Interface
         {
             if (listaDePacotes != null && listaDePacotes.Dados.Count() > 0)
             {
-                pacote = new byte[22];
                 pacote = listaDePacotes.Dados.Item(0);
                 listaDePacotes.Dados.Remover(0);
                 return true;

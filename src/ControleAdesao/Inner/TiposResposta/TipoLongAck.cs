@@ -22,7 +22,6 @@ namespace Brimeno.Inner.TiposResposta
         {
             int tamanhoPacoteAC = 7;
             byte[] tratadoPacote = new byte[tamanhoPacoteAC];
-            int tamanhoPacote = pacote.Length - tamanhoPacoteAC;
 
             Array.Copy(pacote, 0, tratadoPacote, 0, tamanhoPacoteAC);
             return tratadoPacote;
