@@ -46,7 +46,7 @@ namespace Brimeno.Inner.Comunicacao
         /// <summary>
         /// Números dos Inners cujo socket falhou
         /// </summary>
-        public static List<int> getInstaceErrosSocket()
+        public static List<int> getInstanceErrosSocket()
         {
             if (errosSocket == null)
                 errosSocket = new List<int>();

@@ -137,7 +137,7 @@ namespace Brimeno.Inner.Comunicacao
             countTimeout = Constante.INNER_INVALIDO;
 
             var innerAtual = new InnerClientConexao();
-            innerAtual.Estado = Criado.getInstace();
+            innerAtual.Estado = Criado.getInstance();
             AdicionarInnerConectado(innerAtual);
 
             timerConexao = new Timer(1000);
@@ -179,7 +179,7 @@ namespace Brimeno.Inner.Comunicacao
             countTimeout = Constante.INNER_INVALIDO;
 
             var innerAtual = new InnerClientConexao();
-            innerAtual.Estado = Criado.getInstace();
+            innerAtual.Estado = Criado.getInstance();
             AdicionarInnerConectado(innerAtual);
 
             timerConexao = new Timer(1000);
@@ -241,17 +241,17 @@ namespace Brimeno.Inner.Comunicacao
             }
         }
 
-        private byte[] AdicionarDadosRecebidos(byte[] pacotessRecebidos, int quantidadeBytesLidos)
+        private byte[] AdicionarDadosRecebidos(byte[] pacotesRecebidos, int quantidadeBytesLidos)
         {
-            Array.Resize(ref pacotessRecebidos, quantidadeBytesLidos);
+            Array.Resize(ref pacotesRecebidos, quantidadeBytesLidos);
 
             Array.Resize(ref pacotesJaLidos, pacotesJaLidos.Length + quantidadeBytesLidos);
-            Array.Copy(pacotessRecebidos, 0, 
+            Array.Copy(pacotesRecebidos, 0, 
                        pacotesJaLidos, 
                        pacotesJaLidos.Length - quantidadeBytesLidos, 
                        quantidadeBytesLidos);
 
-            return pacotessRecebidos;
+            return pacotesRecebidos;
         }
 
         private void ProcessarPacote(byte[] pacotesRecebidos, TipoRespostaAbstract tipoRecebido)
@@ -681,7 +681,7 @@ namespace Brimeno.Inner.Comunicacao
             if (statusConexao)
             {
                 mutex.WaitOne();
-                byte[] pacotessRecebidos = new byte[0];
+                byte[] pacotesRecebidos = new byte[0];
                 int tamanhoPacote = 0;
 
                 try
@@ -693,12 +693,12 @@ namespace Brimeno.Inner.Comunicacao
                     {
                         Application.DoEvents();
                         Thread.Sleep(5);
-                        pacotessRecebidos = pacoteCliente.Pacotes;
-                        pacotessRecebidos = AdicionarDadosRecebidos(pacotessRecebidos, tamanhoPacote);
+                        pacotesRecebidos = pacoteCliente.Pacotes;
+                        pacotesRecebidos = AdicionarDadosRecebidos(pacotesRecebidos, tamanhoPacote);
 
                         if (pacotesJaLidos.Length >= 5)
                         {
-                            LerPacote(pacotessRecebidos);
+                            LerPacote(pacotesRecebidos);
                         }
 
                         EsperandoDados();
@@ -711,13 +711,13 @@ namespace Brimeno.Inner.Comunicacao
                 catch (ObjectDisposedException)
                 {
                     TratarFalhaDeConexao();
-                    Equipamento.getInstaceErrosSocket().Add(numeroInner);
+                    Equipamento.getInstanceErrosSocket().Add(numeroInner);
                     Trace.WriteLine("Socket foi descartado no recebimento de mensagens do Inner.");
                 }
                 catch (SocketException)
                 {
                     TratarFalhaDeConexao();
-                    Equipamento.getInstaceErrosSocket().Add(numeroInner);
+                    Equipamento.getInstanceErrosSocket().Add(numeroInner);
                     Trace.WriteLine("Socket finalizado no recebimento de mensagens do Inner.");
                 }
                 catch (Exception error)
@@ -726,7 +726,7 @@ namespace Brimeno.Inner.Comunicacao
                 }
                 finally
                 {
-                    pacotessRecebidos = null;
+                    pacotesRecebidos = null;
                     // Segue contando o timeout enquanto o comando enviado não foi respondido
                     timerConexao.Enabled = tamanhoPacote > 0 && countTimeout > -1;
                     mutex.ReleaseMutex();
@@ -777,27 +777,27 @@ namespace Brimeno.Inner.Comunicacao
 
         private void LerPacote(byte[] pacote)
         {
-            var pacotessRecebidos = pacote;
+            var pacotesRecebidos = pacote;
             TipoRespostaAbstract tipoRecebido;
 
-            bool boolbreak = true;
+            bool continuarLendo = true;
             do
             {
                 tipoRecebido = VerificarTipodeDados(pacotesJaLidos);
-                pacotessRecebidos = tipoRecebido.TratarPacoteRecebido(ref pacotesJaLidos, this);
+                pacotesRecebidos = tipoRecebido.TratarPacoteRecebido(ref pacotesJaLidos, this);
 
-                if (pacotessRecebidos.Length > 0)
+                if (pacotesRecebidos.Length > 0)
                 {
-                    NotificarObserver(pacotessRecebidos, "R", DateTime.Now);
-                    ProcessarPacote(pacotessRecebidos, tipoRecebido);
-                    RemoverDadosProcessados(pacotessRecebidos);
+                    NotificarObserver(pacotesRecebidos, "R", DateTime.Now);
+                    ProcessarPacote(pacotesRecebidos, tipoRecebido);
+                    RemoverDadosProcessados(pacotesRecebidos);
 
                 }
                 else
                 {
-                    boolbreak = false;
+                    continuarLendo = false;
                 }
-            } while (boolbreak && pacotesJaLidos.Length != 0);
+            } while (continuarLendo && pacotesJaLidos.Length != 0);
         }
 
         #endregion

@@ -35,7 +35,7 @@ namespace Brimeno.Inner.Estados
                 innerCliente.AdicionarCliente(numeroInner);
                 Equipamento.getInstanceInners()[numeroInner].Estado = Pronto.getInstance();
             }
-            Equipamento.getInstaceErrosSocket().Remove(numeroInner);
+            Equipamento.getInstanceErrosSocket().Remove(numeroInner);
 
             Equipamento.getInstanceInnerInterface().RaiseConnected(numeroInner);
             return true;

@@ -10,7 +10,7 @@ namespace Brimeno.Inner.Estados
     {
         private static Criado estado;
 
-        public static Criado getInstace()
+        public static Criado getInstance()
         {
             if (estado == null)
                 estado = new Criado();

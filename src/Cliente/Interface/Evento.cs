@@ -7,7 +7,7 @@ namespace Brimeno.Inner.Interface
     /// </summary>
     public class Evento : EventArgs
     {
-        private int numerInner;
+        private int numeroInner;
         private byte[] pacote;
 
         /// <summary>
@@ -15,8 +15,8 @@ namespace Brimeno.Inner.Interface
         /// </summary>
         public int NumeroInner
         {
-            get { return numerInner; }
-            set { numerInner = value; }
+            get { return numeroInner; }
+            set { numeroInner = value; }
         }
 
         /// <summary>

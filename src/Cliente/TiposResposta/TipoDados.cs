@@ -20,11 +20,11 @@ namespace Brimeno.Inner.TiposResposta
             var retorno = new byte[0];
             if (ValidarNumeroInner(pacote, innerCliente))
             {
-                var tamanh = (pacote[1] + (pacote[0] * 256));
-                if (!(tamanh > pacote.Length))
+                var tamanho = (pacote[1] + (pacote[0] * 256));
+                if (!(tamanho > pacote.Length))
                 {
-                    Array.Resize(ref retorno, tamanh);
-                    Array.Copy(pacote, 0, retorno, 0, tamanh);
+                    Array.Resize(ref retorno, tamanho);
+                    Array.Copy(pacote, 0, retorno, 0, tamanho);
                 }
             }
 

@@ -68,7 +68,7 @@ namespace Brimeno.Inner.Interface
                 return conectado;
             }
         }
-        private EstadoClienteAbstract estadoAtual = Criado.getInstace();
+        private EstadoClienteAbstract estadoAtual = Criado.getInstance();
 
         /// <summary>
         /// Construtor da Entidade AssincronaInterface.
@@ -133,8 +133,8 @@ namespace Brimeno.Inner.Interface
             pacote = Utils.VerificaPacote(pacote);
             if (Equipamento.getInstanceInners().ContainsKey(numeroInner))
             {
-                if (Equipamento.getInstaceErrosSocket().Contains(numeroInner))
-                    Equipamento.getInstaceErrosSocket().Remove(numeroInner);
+                if (Equipamento.getInstanceErrosSocket().Contains(numeroInner))
+                    Equipamento.getInstanceErrosSocket().Remove(numeroInner);
                 return Equipamento.getInstanceInners()[numeroInner].InnerAtual.SendData(numeroInner, comando, pacote, numeroPacote);
             }
             else

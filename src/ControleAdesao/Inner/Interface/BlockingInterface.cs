@@ -23,7 +23,7 @@ namespace Brimeno.Inner.Interface
     public class BlockingInterface : IBlockingInterface
     {
         private InnerInterface innerInterface;
-        private EstadoClienteAbstract estadoAtual = Estados.Criado.getInstace();
+        private EstadoClienteAbstract estadoAtual = Criado.getInstance();
         private static CollectionClients colecaoDePacotes;
         private byte comandoEsperado;
         private byte[] comandoDados;
@@ -113,8 +113,8 @@ namespace Brimeno.Inner.Interface
 
                 if (retorno)
                 {
-                    if (Equipamento.getInstaceErrosSocket().Contains(numeroInner))
-                        Equipamento.getInstaceErrosSocket().Remove(numeroInner);
+                    if (Equipamento.getInstanceErrosSocket().Contains(numeroInner))
+                        Equipamento.getInstanceErrosSocket().Remove(numeroInner);
                     pacote = Utils.VerificaPacote(pacote);
                     comandoEsperado = comando;
                     resultadoProcessoFinalizado = false;
@@ -157,19 +157,19 @@ namespace Brimeno.Inner.Interface
 
         private int AguardandoResposta(int numeroInner, int comando, int tamanhoPacote)
         {
-            int TIMEOUT = CalculoTempoAguardaResposta(comando, tamanhoPacote);
+            int timeout = CalculoTempoAguardaResposta(comando, tamanhoPacote);
             do
             {
-                if (Equipamento.getInstaceErrosSocket().Contains(numeroInner))
+                if (Equipamento.getInstanceErrosSocket().Contains(numeroInner))
                 {
                     processoFinalizado = true;
                     resultadoProcessoFinalizado = false;
                 }
-                TIMEOUT--;
+                timeout--;
                 Thread.Sleep(2);
-            } while (processoFinalizado == false && TIMEOUT > 1);
+            } while (processoFinalizado == false && timeout > 1);
 
-            return TIMEOUT;
+            return timeout;
         }
 
         private int CalculoTempoAguardaResposta(int comando, int tamanhoPacote)
@@ -191,12 +191,12 @@ namespace Brimeno.Inner.Interface
 
         private void AguardandoRespostaDados(int numeroInner, int comando, int tamanhoPacote)
         {
-            int TIMEOUT = CalculoTempoAguardaResposta(comando, tamanhoPacote);
+            int timeout = CalculoTempoAguardaResposta(comando, tamanhoPacote);
             do
             {
                 Thread.Sleep(2);
-                TIMEOUT--;
-            } while (processoFinalizado == false && TIMEOUT > 1);
+                timeout--;
+            } while (processoFinalizado == false && timeout > 1);
         }
 
         /// <summary>

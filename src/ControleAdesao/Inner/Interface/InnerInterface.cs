@@ -78,7 +78,7 @@ namespace Brimeno.Inner.Interface
                         conexao.Cliente.Close();
                 }
             }
-            Equipamento.getInstaceErrosSocket().Clear();
+            Equipamento.getInstanceErrosSocket().Clear();
             return true;
         }
 

@@ -7,23 +7,23 @@ namespace Brimeno.Inner.TiposResposta
 {
     public class TipoLongAck : TipoRespostaAbstract
     {
-        private static TipoLongAck longNack;
+        private static TipoLongAck longAck;
 
         public static TipoLongAck getInstance()
         {
-            if (longNack == null)
+            if (longAck == null)
             {
-                longNack = new TipoLongAck();
+                longAck = new TipoLongAck();
             }
-            return longNack;
+            return longAck;
         }
 
         public override byte[] TratarPacoteRecebido(ref byte[] pacote, InnerClient innerCliente)
         {
-            int tamanhoPacoteAC = 7;
-            byte[] tratadoPacote = new byte[tamanhoPacoteAC];
+            int tamanhoLongAck = 7;
+            byte[] tratadoPacote = new byte[tamanhoLongAck];
 
-            Array.Copy(pacote, 0, tratadoPacote, 0, tamanhoPacoteAC);
+            Array.Copy(pacote, 0, tratadoPacote, 0, tamanhoLongAck);
             return tratadoPacote;
         }
 
