@@ -281,7 +281,7 @@ namespace Brimeno.Inner.Comunicacao
         {
             try
             {
-                Equipamento.getInstanceInners()[-1].Cliente.Client.Close(0);
+                Equipamento.getInstanceInners()[Constante.INNER_INVALIDO].Cliente.Client.Close(0);
             }
             catch (Exception)
             {

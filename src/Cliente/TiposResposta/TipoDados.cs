@@ -1,5 +1,6 @@
 using System;
 using Brimeno.Inner.Comunicacao;
+using Brimeno.Inner.Constantes;
 
 namespace Brimeno.Inner.TiposResposta
 {
@@ -33,7 +34,7 @@ namespace Brimeno.Inner.TiposResposta
 
         private bool ValidarNumeroInner(byte[] pacote, InnerClient innerCliente)
         {
-            if (innerCliente.NumeroInner != -1)
+            if (innerCliente.NumeroInner != Constante.INNER_INVALIDO)
             {
                 if (pacote[2] != (innerCliente.NumeroInner % 100 - 1) && pacote[2] != innerCliente.NumeroInner - 1)
                     return false;
