@@ -44,7 +44,7 @@ namespace Brimeno.Inner
             }
             catch (Exception ex)
             {
-                Utils.GravarErros(ex);  // Aqui a classe est· gravando os logs que acontecerem durante tentativas de envios de dados ao inner 
+                Utils.GravarErros(ex);  // Aqui a classe está gravando os logs que acontecerem durante tentativas de envios de dados ao inner 
                 bufferSaida.Limpar();
             }
         }
@@ -67,7 +67,7 @@ namespace Brimeno.Inner
             }
             catch (Exception ex)
             {
-                Utils.GravarErros(ex);  // Aqui a classe est· gravando os logs que acontecerem durante tentativas de envios de dados ao inner 
+                Utils.GravarErros(ex);  // Aqui a classe está gravando os logs que acontecerem durante tentativas de envios de dados ao inner 
             }
             finally
             {
